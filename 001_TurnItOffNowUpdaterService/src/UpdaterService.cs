@@ -12,7 +12,7 @@ public class UpdaterService : ServiceBase {
     private Timer _updateTimer;
     private const int DefaultCheckInterval = 900000; // 15 Minuten in Millisekunden
     private readonly EventLog _eventLog;
-    private const string _manifestUrl = "https://update-server.example/api/update.xml";
+    private static readonly string _manifestUrl = System.Configuration.ConfigurationManager.AppSettings["ManifestUrl"];
     private const string eventSourceName = "TurnItOffNowUpdaterService";
     private System.ComponentModel.IContainer components;
 
@@ -64,10 +64,10 @@ public class UpdaterService : ServiceBase {
                 // Update gefunden, starte den Update-Prozess
                 _eventLog.WriteEntry($"Newer version detected: {manifest.Version}. Current version: {currentVersion}. Starting update.", EventLogEntryType.Information);
                 var updateManager = new UpdateManager();
-                updateManager.PerformUpdate(manifest);
-
                 // Speichere die neue Version in der update.xml, falls der Update-Prozess erfolgreich war
-                SaveLocalVersionToUpdateXml(manifest.Version);
+                if (updateManager.PerformUpdate(manifest)) {
+                    SaveLocalVersionToUpdateXml(manifest.Version);
+                }
             } else {
                 // Kein Update verfügbar
                 _eventLog.WriteEntry($"No update available. Current version: {currentVersion}. Manifest version: {manifest.Version}.", EventLogEntryType.Information);

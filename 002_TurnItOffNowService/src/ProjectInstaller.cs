@@ -19,7 +19,7 @@ public class ProjectInstaller : Installer
 
         var serviceInstaller = new ServiceInstaller
         {
-            ServiceName = "TurnItOffNowUpdaterService", // The name of your service
+            ServiceName = "TurnItOffNowService", // The name of your service
             DisplayName = "Turn It Off Now Update Service", // Display name in service manager
             Description = "ParentalControl Service. This Service fetch the Settings from the Mobile App and enforce the Rules to the Computer", // Optional
             StartType = ServiceStartMode.Automatic // Start type for the service

@@ -14,7 +14,7 @@ public class UpdateManager {
     public UpdateManager() {
         _eventLog = new EventLog { Source = eventSourceName }; // Initialisiere _eventLog
     }
-    public void PerformUpdate(UpdateManifest manifest) {
+    public bool PerformUpdate(UpdateManifest manifest) {
         // Definiere Pfade
         string targetPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"TurnItOffNow\Service");
         string targetConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"TurnItOffNow\Config");
@@ -54,6 +54,7 @@ public class UpdateManager {
             // 7. Temporäre Ordner löschen
             Directory.Delete(updatePath, true);
             Directory.Delete(backupPath, true);
+            return true;
         } catch (Exception ex) {
             // Logging
             _eventLog.WriteEntry($"Update failed: {ex.Message}", EventLogEntryType.Error);
@@ -67,6 +68,7 @@ public class UpdateManager {
             } catch (Exception rollbackEx) {
                 _eventLog.WriteEntry($"Rollback failed: {rollbackEx.Message}", EventLogEntryType.Error);
             }
+            return false;
         }
     }
 

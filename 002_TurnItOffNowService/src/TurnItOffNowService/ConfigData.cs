@@ -9,7 +9,9 @@ namespace TurnItOffNowService
     /// </summary>
     public class ConfigData
     {
+        [JsonProperty("created_at")]
         public string CreatedAt { get; set; }
+        [JsonProperty("updated_at")]
         public string UpdatedAt { get; set; }
         public string QrCode { get; set; }
         public bool IsLinked { get; set; }

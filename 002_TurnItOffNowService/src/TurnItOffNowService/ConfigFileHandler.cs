@@ -16,11 +16,12 @@ namespace TurnItOffNowService
     /// </summary>
     public class ConfigFileHandler
     {
-        readonly string ApiEndpoint = "https://settings-api.example/api";
+        readonly string ApiEndpoint = System.Configuration.ConfigurationManager.AppSettings["ApiEndpoint"];
 
         readonly string ConfigDirectory;
         readonly string ConfigFilePath ;
         readonly string BackupFilePath ;
+        readonly string BackupIvFilePath ;
         readonly string IvFilePath ;
         readonly string KeyFilePath ;
         readonly EventLog _eventLog;
@@ -41,9 +42,10 @@ namespace TurnItOffNowService
 
             // Use a centralized directory compatible with both user and system contexts
             ConfigDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TurnItOffNow");
-            // The backup is encrypted with the same key and the single IV file, so it only
-            // decrypts while the IV written at the last save still matches it.
+            // The backup is encrypted with the same key; the IV it was saved with is copied
+            // beside it, so it still decrypts after a later save rewrites config.iv.
             BackupFilePath = Path.Combine(ConfigDirectory, "config.backup.enc");
+            BackupIvFilePath = Path.Combine(ConfigDirectory, "config.backup.iv");
 
             // Must run before any file path is used; CreateDirectory does nothing if the folder
             // already exists.
@@ -52,6 +54,11 @@ namespace TurnItOffNowService
             ConfigFilePath = Path.Combine(ConfigDirectory, "config.enc");
             IvFilePath = Path.Combine(ConfigDirectory, "config.iv");
             KeyFilePath = Path.Combine(ConfigDirectory, "config.key");
+
+            if (!File.Exists(KeyFilePath))
+            {
+                SaveKey(GenerateKey());
+            }
         }
 
         /// <summary>
@@ -242,21 +249,21 @@ namespace TurnItOffNowService
         }
 
         /// <summary>
-        /// Returns null when the backup or IV is missing or unreadable; callers then supply a
+        /// Returns null when the backup or its IV is missing or unreadable; callers then supply a
         /// default.
         /// </summary>
         private ConfigData LoadBackup()
         {
             try
             {
-                if (!File.Exists(BackupFilePath) || !File.Exists(IvFilePath))
+                if (!File.Exists(BackupFilePath) || !File.Exists(BackupIvFilePath))
                 {
                     _eventLog.WriteEntry("Backup or IV file not found. Skipping backup load.", EventLogEntryType.Warning);
                     return null;
                 }
 
                 byte[] key = LoadKey();
-                byte[] iv = File.ReadAllBytes(IvFilePath);
+                byte[] iv = File.ReadAllBytes(BackupIvFilePath);
 
                 using (var aes = Aes.Create())
                 {
@@ -287,6 +294,7 @@ namespace TurnItOffNowService
                 if (File.Exists(ConfigFilePath))
                 {
                     File.Copy(ConfigFilePath, BackupFilePath, overwrite: true);
+                    File.Copy(IvFilePath, BackupIvFilePath, overwrite: true);
                 }
             }
             catch (Exception ex)

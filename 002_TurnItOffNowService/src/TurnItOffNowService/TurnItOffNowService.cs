@@ -105,8 +105,8 @@ namespace TurnItOffNowService
                 if (updatedConfig != null)
                 {
                     // Parse DateTime values
-                    DateTimeOffset updatedConfigDate = DateTimeOffset.Parse(updatedConfig.UpdatedAt, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-                    DateTimeOffset configDataDate = DateTimeOffset.Parse(_configData.UpdatedAt, null, DateTimeStyles.AssumeLocal);
+                    DateTimeOffset updatedConfigDate = string.IsNullOrEmpty(updatedConfig.UpdatedAt) ? default : DateTimeOffset.Parse(updatedConfig.UpdatedAt, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+                    DateTimeOffset configDataDate = string.IsNullOrEmpty(_configData.UpdatedAt) ? default : DateTimeOffset.Parse(_configData.UpdatedAt, null, DateTimeStyles.AssumeLocal);
 
                     // Check and cancel blocking
                     if (_configData.IsBlocked && !string.IsNullOrEmpty(updatedConfig.UpdatedAt) && !string.IsNullOrEmpty(_configData.UpdatedAt) && updatedConfigDate > configDataDate && !updatedConfig.IsBlocked)
@@ -271,8 +271,10 @@ namespace TurnItOffNowService
                         var currentTime = now.TimeOfDay;
                         // Both ends are inclusive allowed time. With onTime 08:00 and offTime
                         // 20:00, 20:01 triggers; a range crossing midnight such as 22:00 to 06:00
-                        // fires all day.
-                        bool isOutsideTimeRange = currentTime < onTime || currentTime > offTime;
+                        // allows the time from 22:00 to 06:00 and triggers from 06:01 to 21:59.
+                        bool isOutsideTimeRange = onTime <= offTime
+                            ? currentTime < onTime || currentTime > offTime
+                            : currentTime < onTime && currentTime > offTime;
 
                         if (matchesDay && isOutsideTimeRange)
                         {
