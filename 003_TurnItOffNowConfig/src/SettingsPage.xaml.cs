@@ -55,7 +55,8 @@ namespace TurnItOffNowConfig
             // FetchSettingsAsync may overwrite them later from the web service.
             IsBlockedCheckbox.IsChecked = ConfigManager.Instance.ConfigData.IsBlocked;
             IsShutdownCheckbox.IsChecked = ConfigManager.Instance.ConfigData.IsShutdown;
-            ScheduleList.ItemsSource = ConfigManager.Instance.ConfigData.Schedules;
+            Schedules = ConfigManager.Instance.ConfigData.Schedules ?? Schedules;
+            UpdateScheduleList();
 
             UpdateServiceStatus();
             AdjustUIBasedOnUserRole(); // Adjust the UI based on the user role
@@ -67,12 +68,12 @@ namespace TurnItOffNowConfig
             {
                 // Without config data there is no QrCode to send, so the method returns without
                 // making a request and the controls keep their startup values.
-                if (_configData == null) return;
+                if (ConfigData == null) return;
 
                 using (var client = new HttpClient())
                 {
                     // call Get
-                    var response = await client.GetAsync($"{ApiEndpoint}/get_settings.php?qr_code={_configData.QrCode}");
+                    var response = await client.GetAsync($"{ApiEndpoint}/get_settings.php?qr_code={ConfigData.QrCode}");
 
                     if (!response.IsSuccessStatusCode)
                     {
@@ -111,10 +112,13 @@ namespace TurnItOffNowConfig
                             // source-generated context. A JSON null yields a null list.
                             var schedules = JsonSerializer.Deserialize(scheduleElement.ToString(), ConfigSerializationContext.Default.ListSchedule);
 
-                            // This replaces ItemsSource with the fetched list only.
-                            // ConfigManager's Schedules and the page's Schedules field keep their
-                            // old contents.
-                            DispatcherQueue.TryEnqueue(() => ScheduleList.ItemsSource = schedules);
+                            // The fetched list becomes the page's Schedules, the list shown and the
+                            // one Add and Delete change. ConfigManager's Schedules keeps its contents.
+                            DispatcherQueue.TryEnqueue(() =>
+                            {
+                                Schedules = schedules ?? new List<Schedule>();
+                                UpdateScheduleList();
+                            });
                         }
                     }
                 }
@@ -248,8 +252,8 @@ namespace TurnItOffNowConfig
                 ScheduleList.Items.Clear();
                 foreach (var schedule in Schedules)
                 {
-                    // Each schedule renders as "appname | day: onTime - offTime".
-                    ScheduleList.Items.Add($"{schedule.appname} | {schedule.day}: {schedule.onTime} - {schedule.offTime}");
+                    // Each schedule shows as its displayProperty.
+                    ScheduleList.Items.Add(schedule.displayProperty);
                 }
             }
             catch (Exception ex)
@@ -271,7 +275,8 @@ namespace TurnItOffNowConfig
                     return;
                 }
 
-                var addScheduleDialog = new AddScheduleDialog();
+                // ShowAsync throws in WinUI 3 unless XamlRoot is set.
+                var addScheduleDialog = new AddScheduleDialog { XamlRoot = this.Content.XamlRoot };
                 if (await addScheduleDialog.ShowAsync() == ContentDialogResult.Primary)
                 {
                     Schedules.Add(addScheduleDialog.Schedule);

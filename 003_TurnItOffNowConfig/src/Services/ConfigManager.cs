@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using TurnItOffNowConfig.Helpers;
 using Microsoft.Windows.ApplicationModel.Resources;
 
 namespace TurnItOffNowConfig.Services
