@@ -49,8 +49,12 @@ case "$which" in
   updater)
     # On Mono, ProgramFiles is "": UpdateManager's paths are the single folder names
     # 'TurnItOffNow\Service' and 'TurnItOffNow\Config' under the updater's working folder.
+    # The config app is Windows only: a note stands in for its files in the Config folder.
     mkdir -p "$RUN/updater/TurnItOffNow\\Config"
+    echo "TurnItOffNowConfig (Windows only) is installed here on Windows." > "$RUN/updater/TurnItOffNow\\Config/README.txt"
     start_service "$RUN/updater/TurnItOffNow\\Service"
+    # The updater checks at once: let the service finish starting first.
+    until [ -f /tmp/TurnItOffNowService.exe.lock ]; do sleep 0.2; done; sleep 2
     install_to "$top/001_TurnItOffNowUpdaterService/bin/Debug/net48" "$RUN/updater"
     mono-service "-d:$RUN/updater" "$RUN/updater/TurnItOffNowUpdaterService.exe" ;;
   *)

@@ -101,7 +101,7 @@ public class UpdaterService : ServiceBase {
     private string GetLocalVersionFromUpdateXml() {
         try {
             // Update.xml liegt im Verzeichnis des Dienstes
-            var updateXmlPath = Path.Combine(Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory)?.FullName ?? string.Empty, "update.xml");
+            var updateXmlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.xml");
 
             if (!File.Exists(updateXmlPath)) {
                 _eventLog.WriteEntry("Local update.xml file not found. Using fallback version.", EventLogEntryType.Warning);
@@ -127,7 +127,7 @@ public class UpdaterService : ServiceBase {
     private void SaveLocalVersionToUpdateXml(string version) {
         try {
             // Update-Xml liegt im Verzeichnis des Dienstes
-            var updateXmlPath = Path.Combine(Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory)?.FullName ?? string.Empty, "update.xml");
+            var updateXmlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.xml");
 
             // Erstelle oder aktualisiere die XML-Datei mit der neuen Version
             var doc = new XDocument(

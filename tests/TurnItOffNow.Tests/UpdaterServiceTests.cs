@@ -19,7 +19,7 @@ namespace TurnItOffNow.Tests
     {
         const string ServiceLock = "/tmp/TurnItOffNowService.exe.lock";
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
-        static readonly string LocalUpdateXml = Path.Combine(Directory.GetParent(Output).FullName, "update.xml");
+        static readonly string LocalUpdateXml = Path.Combine(Output, "update.xml");
         readonly StandIns standIns;
         readonly string workFolder;
         readonly string previousFolder = Directory.GetCurrentDirectory();
