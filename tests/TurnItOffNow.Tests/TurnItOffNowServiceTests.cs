@@ -98,6 +98,7 @@ namespace TurnItOffNow.Tests
 
             StandIns.WaitFor(() => standIns.EventLog().Contains("Logoff command was canceled."), "the lock to be cancelled");
             Assert.Contains("1 0 ", standIns.StateFile("sessions"));
+            WaitForSavedConfig(config => !config.IsBlocked);
         }
 
         [Fact]
@@ -127,6 +128,7 @@ namespace TurnItOffNow.Tests
 
             StandIns.WaitFor(() => standIns.StateFile("shutdown.log").EndsWith("/a\n"), "the shutdown to be aborted");
             Assert.False(File.Exists(Path.Combine(standIns.State, "shutdown.pending")));
+            WaitForSavedConfig(config => !config.IsShutdown);
         }
 
         [Fact]
@@ -142,11 +144,13 @@ namespace TurnItOffNow.Tests
                 Tick();
                 Assert.False(app.WaitForExit(1000));
                 Assert.DoesNotContain("tiontimerule", standIns.StateFile("messages"));
+                WaitForSavedConfig(config => config.Schedules != null);
 
                 ServerSays(false, false, 1, $"[{TimeRule("appaction:TionTimeRule", now.Add(TimeSpan.FromHours(1)), now.Add(TimeSpan.FromHours(2)))}]");
                 Tick();
                 Assert.True(app.WaitForExit(10000));
                 Assert.Contains("The application 'tiontimerule' will be terminated due to the schedule.", standIns.StateFile("messages"));
+                WaitForSavedConfig(config => config.Schedules?[0].appname == "appaction:TionTimeRule");
             }
             finally
             {
@@ -169,6 +173,7 @@ namespace TurnItOffNow.Tests
 
                 Assert.True(longer.WaitForExit(10000));
                 Assert.False(shorter.WaitForExit(1000));
+                WaitForSavedConfig(config => config.Schedules != null);
             }
             finally
             {

@@ -104,6 +104,8 @@ namespace TurnItOffNow.Tests
         public void StartLogsThatTheUpdaterStarted()
         {
             typeof(UpdaterService).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(updater, new object[] { new string[0] });
+            // The first check starts at once; with no manifest served it ends in this error.
+            StandIns.WaitFor(() => standIns.EventLog().Contains("Error during update check"), "the first update check");
             typeof(UpdaterService).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(updater, null);
 
             Assert.Contains("TurnItOffNowUpdaterService started.", standIns.EventLog());
