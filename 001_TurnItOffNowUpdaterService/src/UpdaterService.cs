@@ -60,6 +60,9 @@ public class UpdaterService : ServiceBase {
                 return;
             }
 
+            // Das Prüfintervall aus dem Manifest übernehmen
+            _updateTimer?.Change(manifest.CheckInterval, manifest.CheckInterval);
+
             if (IsNewerVersion(manifest.Version, currentVersion)) {
                 // Update gefunden, starte den Update-Prozess
                 _eventLog.WriteEntry($"Newer version detected: {manifest.Version}. Current version: {currentVersion}. Starting update.", EventLogEntryType.Information);

@@ -83,8 +83,10 @@ public class UpdateManager {
 
     private void StartService(string serviceName) {
         using (var service = new ServiceController(serviceName)) {
-            service.Start();
-            service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+            if (service.Status != ServiceControllerStatus.Running) {
+                service.Start();
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 
@@ -23,7 +24,10 @@ namespace TurnItOffNowUpdaterService.Utilities {
         public static void ExtractZipFile(string zipFilePath, string extractPath) {
             using (ZipArchive archive = ZipFile.OpenRead(zipFilePath)) {
                 foreach (var entry in archive.Entries) {
-                    var destinationPath = Path.Combine(extractPath, entry.FullName);
+                    var destinationPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
+                    if (!destinationPath.StartsWith(Path.GetFullPath(extractPath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
+                        throw new IOException($"Zip entry {entry.FullName} is outside the extraction folder.");
+                    }
 
                     Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
 
@@ -34,6 +38,8 @@ namespace TurnItOffNowUpdaterService.Utilities {
             }
         }
         public static void RollbackToBackup(string backupDir, string targetDir) {
+            // Kein Backup-Ordner: das Update ist vor dem Backup gescheitert, nichts zurückzuspielen
+            if (!Directory.Exists(backupDir)) return;
             ReplaceFiles(backupDir, targetDir);
         }
     }
