@@ -38,7 +38,7 @@ public class Schedule
       string strScript = "";
       if (mode == "period")
       {
-        strScript = periodHours.ToString() + "," + periodMinutes.ToString() + "h";
+        strScript = periodHours.ToString() + ":" + periodMinutes.ToString("00") + "h";
       }
       else
       {

@@ -113,7 +113,7 @@ namespace TurnItOffNowConfig
                             var schedules = JsonSerializer.Deserialize(scheduleElement.ToString(), ConfigSerializationContext.Default.ListSchedule);
 
                             // The fetched list becomes the page's Schedules, the list shown and the
-                            // one Add and Delete change. ConfigManager's Schedules keeps its contents.
+                            // one Add and Delete change and save as ConfigManager's Schedules.
                             DispatcherQueue.TryEnqueue(() =>
                             {
                                 Schedules = schedules ?? new List<Schedule>();
@@ -281,6 +281,9 @@ namespace TurnItOffNowConfig
                 {
                     Schedules.Add(addScheduleDialog.Schedule);
                     UpdateScheduleList();
+                    // The changed list becomes the config's and is saved for the service.
+                    ConfigManager.Instance.ConfigData.Schedules = Schedules;
+                    await ConfigManager.Instance.SaveConfigAsync();
                 }
             }
             catch (Exception ex)
@@ -309,6 +312,8 @@ namespace TurnItOffNowConfig
                         // UpdateScheduleList adds one item per schedule in list order.
                         Schedules.RemoveAt(ScheduleList.SelectedIndex);
                         UpdateScheduleList();
+                        ConfigManager.Instance.ConfigData.Schedules = Schedules;
+                        await ConfigManager.Instance.SaveConfigAsync();
                     }
                 }
             }

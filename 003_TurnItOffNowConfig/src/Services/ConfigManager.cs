@@ -21,7 +21,8 @@ namespace TurnItOffNowConfig.Services
         private readonly string ApiEndpoint;
         /// <summary>
         /// A single permit serializes load, save, fetch and delete, so a fetch never overwrites
-        /// data while a save is writing it, and vice versa.
+        /// data while a save is writing it, and vice versa. The awaits that hold it continue off
+        /// the UI thread, so a synchronous Wait there cannot block the release.
         /// </summary>
         private readonly SemaphoreSlim _configLock = new SemaphoreSlim(1, 1);
 
@@ -69,7 +70,7 @@ namespace TurnItOffNowConfig.Services
             {
                 try
                 {
-                    var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                    using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
                     var principal = new System.Security.Principal.WindowsPrincipal(identity);
                     return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
                 }
@@ -107,12 +108,12 @@ namespace TurnItOffNowConfig.Services
         /// <returns>Task representing the asynchronous operation.</returns>
         public async Task SaveConfigAsync()
         {
-            await _configLock.WaitAsync();
+            await _configLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 // The file write runs on a pool thread so the UI thread is not blocked; the permit
                 // stays held until it finishes.
-                await Task.Run(() => _configFileHandler.SaveConfig(_configData));
+                await Task.Run(() => _configFileHandler.SaveConfig(_configData)).ConfigureAwait(false);
             }
             finally
             {
@@ -127,7 +128,7 @@ namespace TurnItOffNowConfig.Services
         /// </summary>
         public async Task FetchSettingsFromServer()
         {
-            await _configLock.WaitAsync();
+            await _configLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 // Checked before any network call; the exception reaches callers, which show its
@@ -140,14 +141,14 @@ namespace TurnItOffNowConfig.Services
                 using (HttpClient client = new HttpClient())
                 {
                     // The QR code is inserted into the query string as is, without URL encoding.
-                    HttpResponseMessage response = await client.GetAsync($"{ApiEndpoint}/get_settings.php?qr_code={this.ConfigData.QrCode}");
+                    HttpResponseMessage response = await client.GetAsync($"{ApiEndpoint}/get_settings.php?qr_code={this.ConfigData.QrCode}").ConfigureAwait(false);
 
                     if (!response.IsSuccessStatusCode)
                     {
                         throw new Exception($"Failed to fetch settings. Status: {response.StatusCode}");
                     }
 
-                    string fetchedJson = await response.Content.ReadAsStringAsync();
+                    string fetchedJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     // Source-generated context avoids reflection-based serialization; the top
                     // level must be a JSON object.
                     var deserializedData = JsonSerializer.Deserialize(fetchedJson, ConfigSerializationContext.Default.DictionaryStringJsonElement);

@@ -30,8 +30,9 @@ namespace TurnItOffNowConfig.Services
                         CreateNoWindow = true
                     };
                     // shutdown /a aborts a pending shutdown the service may have scheduled; the
-                    // process is not awaited and its exit code is not checked.
-                    Process.Start(startInfo);
+                    // process is not awaited, its exit code is not checked and its handle is
+                    // released at once.
+                    Process.Start(startInfo)?.Dispose();
                 }
             }
             catch (Exception ex)
