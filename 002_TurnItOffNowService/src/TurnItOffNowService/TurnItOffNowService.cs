@@ -222,13 +222,13 @@ namespace TurnItOffNowService
             string shutdownMessage = (!string.IsNullOrEmpty(_configData?.IsShutdownMessage) ? _configData.IsShutdownMessage : "No default Message set. Shutdown scheduled.").Replace("\"", "'");
             // Repeated each minute while shutdown is on; shutdown.exe refuses a second pending
             // shutdown, so the first 300-second timer stands.
-            Process.Start("shutdown", $"/s /t 300 -c \"{shutdownMessage}\"");
+            Process.Start("shutdown", $"/s /t 300 -c \"{shutdownMessage}\"")?.Dispose();
         }
 
         private void CancelShutdown()
         {
             _eventLog.WriteEntry("Canceling shutdown the device as per configuration.", EventLogEntryType.Information);
-            Process.Start("shutdown", "/a");
+            Process.Start("shutdown", "/a")?.Dispose();
         }
 
         /// <summary>
