@@ -20,8 +20,8 @@ mkdir -p "$STUB_STATE/services" "$RUN/eventlog" "$RUN/api" "$RUN/updates"
 [ -f "$STUB_STATE/sessions" ] || echo "1 0 $(date +%s) Console" > "$STUB_STATE/sessions"
 
 bash "$stubs/build.sh"
-dotnet build "$top/002_TurnItOffNowService" -nologo -v q
-dotnet build "$top/001_TurnItOffNowUpdaterService" -nologo -v q
+dotnet build "$top/TurnItOffNowService" -nologo -v q
+dotnet build "$top/TurnItOffNowUpdaterService" -nologo -v q
 
 if ! (echo > "/dev/tcp/127.0.0.1/$PORT") 2>/dev/null; then
   nohup python3 "$stubs/settings_api.py" "$PORT" "$RUN/api" "$RUN/updates" > "$RUN/settings_api.log" 2>&1 &
@@ -38,7 +38,7 @@ install_to() {
 
 # Installed, as installutil would, and registered with the Service Control Manager stand-in.
 start_service() {
-  install_to "$top/002_TurnItOffNowService/bin/Debug/net48" "$1"
+  install_to "$top/TurnItOffNowService/bin/Debug/net48" "$1"
   echo "$1/TurnItOffNowService.exe" > "$STUB_STATE/services/TurnItOffNowService"
   mono-service "-d:$1" "$1/TurnItOffNowService.exe"
 }
@@ -55,7 +55,7 @@ case "$which" in
     start_service "$RUN/updater/TurnItOffNow\\Service"
     # The updater checks at once: let the service finish starting first.
     until [ -f /tmp/TurnItOffNowService.exe.lock ]; do sleep 0.2; done; sleep 2
-    install_to "$top/001_TurnItOffNowUpdaterService/bin/Debug/net48" "$RUN/updater"
+    install_to "$top/TurnItOffNowUpdaterService/bin/Debug/net48" "$RUN/updater"
     mono-service "-d:$RUN/updater" "$RUN/updater/TurnItOffNowUpdaterService.exe" ;;
   *)
     echo "usage: start.sh service|updater" >&2; exit 1 ;;
