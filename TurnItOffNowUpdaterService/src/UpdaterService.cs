@@ -10,7 +10,7 @@ using TurnItOffNowUpdaterService.Services;
 namespace TurnItOffNowUpdaterService {
 public class UpdaterService : ServiceBase {
     private Timer _updateTimer;
-    private const int DefaultCheckInterval = 900000; // 15 Minuten in Millisekunden
+    internal const int DefaultCheckInterval = 900000; // 15 Minuten in Millisekunden
     private readonly EventLog _eventLog;
     private static readonly string _manifestUrl = System.Configuration.ConfigurationManager.AppSettings["ManifestUrl"];
     private const string eventSourceName = "TurnItOffNowUpdaterService";

@@ -25,7 +25,7 @@ public class ManifestLoader {
             // Manifest in ein C#-Objekt konvertieren
             var manifest = new UpdateManifest {
                 Version = xdoc.Root?.Attribute("version")?.Value,
-                CheckInterval = int.TryParse(xdoc.Root?.Element("CheckInterval")?.Value, out int interval) ? interval * 1000 : 900000, // Zeit in ms
+                CheckInterval = int.TryParse(xdoc.Root?.Element("CheckInterval")?.Value, out int interval) ? interval * 1000 : UpdaterService.DefaultCheckInterval, // Zeit in ms
                 BaseUri = xdoc.Root?.Element("BaseUri")?.Value,
                 Payload = xdoc.Root?.Element("Payload")?.Value,
                 SecurityToken = xdoc.Root?.Element("SecurityToken")?.Value
@@ -45,7 +45,7 @@ public class ManifestLoader {
             // Manifest in ein C#-Objekt konvertieren
             var manifest = new UpdateManifest {
                 Version = xdoc.Root?.Attribute("version")?.Value,
-                CheckInterval = int.TryParse(xdoc.Root?.Element("CheckInterval")?.Value, out int interval) ? interval * 1000 : 900000, // Zeit in ms
+                CheckInterval = int.TryParse(xdoc.Root?.Element("CheckInterval")?.Value, out int interval) ? interval * 1000 : UpdaterService.DefaultCheckInterval, // Zeit in ms
                 BaseUri = xdoc.Root?.Element("BaseUri")?.Value,
                 Payload = xdoc.Root?.Element("Payload")?.Value,
                 SecurityToken = xdoc.Root?.Element("SecurityToken")?.Value
