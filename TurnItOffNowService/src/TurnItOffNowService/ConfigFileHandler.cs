@@ -97,9 +97,9 @@ namespace TurnItOffNowService
                             IsShutdownMessage = _configData?.IsShutdownMessage ?? string.Empty,
 
                             QrCode = _configData.QrCode,
-                            Schedules = settings.Schedules ?? null,
-                            UpdatedAt = !string.IsNullOrEmpty(settings.UpdatedAt) ? settings.UpdatedAt.ToString() : string.Empty,
-                            CreatedAt = !string.IsNullOrEmpty(settings.CreatedAt) ? settings.CreatedAt.ToString() : string.Empty,
+                            Schedules = settings.Schedules,
+                            UpdatedAt = !string.IsNullOrEmpty(settings.UpdatedAt) ? settings.UpdatedAt : string.Empty,
+                            CreatedAt = !string.IsNullOrEmpty(settings.CreatedAt) ? settings.CreatedAt : string.Empty,
                         };
                     }
                 }
@@ -129,15 +129,14 @@ namespace TurnItOffNowService
             await FileAccessSemaphore.WaitAsync();
             try
             {
-                ConfigData configToSave = config;
                 // Local-time string in the current culture; readers parse it back with the same
                 // culture, so a culture change between save and load breaks parsing.
-                configToSave.UpdatedAt = DateTime.Now.ToString();
+                config.UpdatedAt = DateTime.Now.ToString();
 
                 // Throws if the key file is absent; the catch below then logs the failure and
                 // nothing is written.
                 byte[] key = LoadKey();
-                string jsonText = JsonConvert.SerializeObject(configToSave, Formatting.Indented);
+                string jsonText = JsonConvert.SerializeObject(config, Formatting.Indented);
 
                 using (var aes = Aes.Create())
                 {
