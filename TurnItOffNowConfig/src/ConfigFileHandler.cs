@@ -121,10 +121,6 @@ public class ConfigFileHandler
 
   public void DeleteConfig()
   {
-    string ConfigDirectory = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "TurnItOffNow");
-
     string[] filesToDelete = { "config.enc", "config.iv", "config.key" };
 
     foreach (var fileName in filesToDelete)

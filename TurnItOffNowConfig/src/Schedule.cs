@@ -35,17 +35,17 @@ public class Schedule
         strDay = culture.DateTimeFormat.GetDayName(dayOfWeek);
       }
 
-      string strScript = "";
+      string strTime = "";
       if (mode == "period")
       {
-        strScript = periodHours.ToString() + ":" + periodMinutes.ToString("00") + "h";
+        strTime = periodHours.ToString() + ":" + periodMinutes.ToString("00") + "h";
       }
       else
       {
-        strScript = (onTime, offTime).ToString();
+        strTime = (onTime, offTime).ToString();
       }
 
-      return $"{strApp} | {strDay}: {strScript}";
+      return $"{strApp} | {strDay}: {strTime}";
     }
   }
   public string? appname { get; set; }

@@ -45,8 +45,7 @@ namespace TurnItOffNowConfig.Controllers
             }
             catch(Exception ex)
             {
-                var message = ex.Message;
-                await ShowErrorDialog(resLoader.GetString("CommonDialogHeaderErr"), message);
+                await ShowErrorDialog(resLoader.GetString("CommonDialogHeaderErr"), ex.Message);
             }
         }
 

@@ -169,7 +169,7 @@ namespace TurnItOffNowConfig.Services
                         // Missing timestamps become empty strings, so they are never null after a
                         // successful fetch.
                         this.ConfigData.UpdatedAt = deserializedData.TryGetValue("updated_at", out var updatedAt) ? updatedAt.GetString() : string.Empty;
-                        this.ConfigData.CreatedAt = deserializedData.TryGetValue("created_at", out var CreatedAt) ? CreatedAt.GetString() : string.Empty;
+                        this.ConfigData.CreatedAt = deserializedData.TryGetValue("created_at", out var createdAt) ? createdAt.GetString() : string.Empty;
                     }
                 }
             }
