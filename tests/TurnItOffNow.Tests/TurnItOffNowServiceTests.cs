@@ -126,8 +126,9 @@ namespace TurnItOffNow.Tests
             ServerSays(false, false, 2);
             Tick();
 
-            StandIns.WaitFor(() => standIns.StateFile("shutdown.log").EndsWith("/a\n"), "the shutdown to be aborted");
-            Assert.False(File.Exists(Path.Combine(standIns.State, "shutdown.pending")));
+            // The shutdown stand-in records the call before it acts on it.
+            StandIns.WaitFor(() => !File.Exists(Path.Combine(standIns.State, "shutdown.pending")), "the shutdown to be aborted");
+            Assert.EndsWith("/a\n", standIns.StateFile("shutdown.log"));
             WaitForSavedConfig(config => !config.IsShutdown);
         }
 

@@ -29,6 +29,10 @@ namespace TurnItOffNow.Tests
         {
             this.standIns = standIns;
             standIns.Reset();
+            // Mono's file event log numbers the entries of a log by its files, so two processes that
+            // write at once can take the same number and one entry replaces the other. The updater's
+            // entries go to a log of their own, apart from those of the service that it restarts.
+            EventLog.CreateEventSource("TurnItOffNowUpdaterService", "TurnItOffNowUpdater");
             foreach (string temp in new[] { "TurnItOffNowUpdate", "TurnItOffNowBackup" })
             {
                 if (Directory.Exists(Path.Combine(Path.GetTempPath(), temp))) Directory.Delete(Path.Combine(Path.GetTempPath(), temp), true);
